@@ -38,7 +38,8 @@ namespace DMXRecorder.Tests
                 Assert.True(server.HasReceivedDMX);
                 Assert.Equal(filled(11), server.getUniverseStats(1).data);
                 Assert.Equal(filled(21), server.getUniverseStats(2).data);
-                Assert.Equal(filled(0), server.getUniverseStats(5).data);
+                Assert.Equal(0u, server.getUniverseStats(5).counter);
+                Assert.Equal(filled(0), server.getUniverseStats(5).dataBackBuffer);
             }
         }
 
