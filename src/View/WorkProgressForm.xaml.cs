@@ -6,7 +6,8 @@ namespace DMXRecorder.View
 {
     /// <summary>
     /// Shows a WorkProgress and closes itself when the work ends, also when it ended before the
-    /// window opened. Progress changes come from the worker thread.
+    /// window opened; closing it before then cancels the work. Progress changes come from the
+    /// worker thread.
     /// </summary>
     public partial class WorkProgressForm : Window
     {
@@ -22,6 +23,7 @@ namespace DMXRecorder.View
             cancelBtn.Click += CancelBtn_Click;
             m_progress.Change += M_progress_Change;
             Loaded += (sender, e) => update();
+            Closing += WorkProgressForm_Closing;
             Closed += (sender, e) => m_progress.Change -= M_progress_Change;
         }
 
@@ -40,6 +42,14 @@ namespace DMXRecorder.View
             }
             subTitleBox.Text = m_progress.SubTitle;
             progressBar.Value = m_progress.Progress;
+        }
+
+        private void WorkProgressForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            if (m_progress.IsEnded)
+                return;
+            m_progress.cancel();
+            e.Cancel = true;
         }
 
         private void CancelBtn_Click(object sender, RoutedEventArgs e)
