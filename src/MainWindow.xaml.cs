@@ -490,7 +490,7 @@ namespace DMXRecorder
         private void CompositionTarget_Rendering(object sender, EventArgs e)
         {
             RenderingEventArgs args = (RenderingEventArgs)e;
-            if ((args.RenderingTime - m_lastRenderingTime).Milliseconds < 10)
+            if ((args.RenderingTime - m_lastRenderingTime).TotalMilliseconds < 10)
             {
                 return;
             }

@@ -112,6 +112,7 @@ namespace DMXRecorder.Model
                 selected.macBytes = new byte[3];
                 selected.ipBytes = new byte[4];
                 selected.mask = "255.255.255.255";
+                selected.maskBytes = new byte[] { 255, 255, 255, 255 };
                 selected.type = NetworkInterfaceType.Unknown;
                 selected.name = "Disconnected";
                 selected.connected = false;

@@ -10,6 +10,7 @@ namespace DMXRecorder.Model
         private NetworkAdapter m_defaultNetworkAdapter;
         private NetworkAdapter m_anyNetworkAdapter;
         private List<NetworkAdapter> m_adapters = new List<NetworkAdapter>();
+        private object m_adaptersLock = new object();
 
         /// <summary>
         /// The loopback entry uses its IP as MAC so it stays distinct under Equals and
@@ -62,14 +63,18 @@ namespace DMXRecorder.Model
 
         /// <summary>
         /// Loopback is always inserted first, so the list is never empty after a scan and
-        /// findSuitableFromList has a fallback.
+        /// findSuitableFromList has a fallback. The lock keeps scans started together by the
+        /// network events from inserting into the same list.
         /// </summary>
         public void scanForAdapters()
         {
-            collectNetworkInferfaceInformation();
+            lock (m_adaptersLock)
+            {
+                collectNetworkInferfaceInformation();
 
-            // add loopback
-            m_adapters.Insert(0, m_defaultNetworkAdapter);
+                // add loopback
+                m_adapters.Insert(0, m_defaultNetworkAdapter);
+            }
 
             if (AdaptersChange != null)
                 AdaptersChange(m_adapters);
@@ -80,7 +85,10 @@ namespace DMXRecorder.Model
         /// </summary>
         public List<NetworkAdapter> NetworkAdapters {
             get {
-                return new List<NetworkAdapter>(m_adapters);
+                lock (m_adaptersLock)
+                {
+                    return new List<NetworkAdapter>(m_adapters);
+                }
             }
         }
 

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using JalromexLED.Model;
 using LE2.Model.Artnet;
@@ -65,6 +67,12 @@ namespace DMXRecorder.Tests
                 peer.sendSync();
                 ArtnetPeer.waitUntil(() => server.HasReceivedDMX);
                 Assert.Equal(filled(20), server.getUniverseStats(0).data);
+
+                // Without ArtSync for 4 s, frames are published unsynced again.
+                Thread.Sleep(4100);
+                peer.sendDmx(0, 30);
+                ArtnetPeer.waitUntil(() => server.getUniverseStats(0).data[0] == 30);
+                Assert.False(server.IsInputSynced);
             }
         }
 
@@ -104,7 +112,8 @@ namespace DMXRecorder.Tests
                 var server = peer.Server;
                 server.OutputSubnet = 2;
                 ArtnetServer.ArtnetServerNode detected = null;
-                server.ArtnetNodeDetected += n => detected = n;
+                int detections = 0;
+                server.ArtnetNodeDetected += n => { detected = n; detections++; };
 
                 byte[] reply = ArtnetPeer.packet(ArtnetServer.ArtNetOpCode.ARTNET_OpPollReply, 236);
                 reply[0x0e] = 16460 & 0xff;
@@ -117,6 +126,7 @@ namespace DMXRecorder.Tests
                 ArtnetPeer.waitUntil(() => server.ServerNodes.Count == 1 && server.ServerNodes[0].universes[0] == 3);
                 var found = server.ServerNodes[0];
                 Assert.Same(found, detected);
+                Assert.Equal(1, detections);
                 Assert.Equal("Test node", found.longName);
                 Assert.Equal(16460, found.port);
 
@@ -136,6 +146,13 @@ namespace DMXRecorder.Tests
                 Assert.Equal(server.Port, answer[0x0e] + (answer[0x0f] << 8));
                 Assert.Equal("JalromexRec", Encoding.ASCII.GetString(answer, 26, 11));
                 Assert.Equal("Jalromex DMX Recorder", Encoding.ASCII.GetString(answer, 44, 21));
+
+                // Older nodes send shorter replies, without a bind index.
+                byte[] older = ArtnetPeer.packet(ArtnetServer.ArtNetOpCode.ARTNET_OpPollReply, 207);
+                Encoding.ASCII.GetBytes("Old node").CopyTo(older, 44);
+                node.Send(older, older.Length, new IPEndPoint(IPAddress.Loopback, server.Port));
+                ArtnetPeer.waitUntil(() => server.ServerNodes.Count == 2);
+                Assert.False(server.Status.HasErrors);
             }
         }
 
@@ -189,6 +206,13 @@ namespace DMXRecorder.Tests
 
                 Assert.Equal("<artnet><inputSubnet>0</inputSubnet><outputSubnet>3</outputSubnet><networkAdapter>127.0.0.1</networkAdapter><port>16461</port></artnet>", document.OuterXml);
             }
+
+            // Started with no adapter, the preferred one is written.
+            var idle = new ArtnetServer();
+            idle.start(new List<DMXRecorder.Model.NetworkAdapter>());
+            var idleDocument = new XmlDocument();
+            idle.savePreferences(idleDocument.AppendChild(idleDocument.CreateElement("artnet")));
+            Assert.Equal("127.0.0.1", idleDocument.DocumentElement["networkAdapter"].InnerText);
         }
     }
 }

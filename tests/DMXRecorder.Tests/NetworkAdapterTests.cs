@@ -30,6 +30,7 @@ namespace DMXRecorder.Tests
             Assert.False(gone.connected);
             Assert.Equal("203.0.113.5", gone.ip);
             Assert.Equal("AA0000000009", gone.mac);
+            Assert.False(gone.isIpSameSubnet("203.0.113.5"));
 
             Assert.Throws<Exception>(() => NetworkAdapter.findSuitableFromList(new List<NetworkAdapter>(), "", ""));
         }

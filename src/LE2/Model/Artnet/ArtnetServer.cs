@@ -83,6 +83,7 @@ namespace LE2.Model.Artnet
     int m_inputSwapsCount;
     Stopwatch m_updateStopWatch = new Stopwatch();
     Stopwatch m_timeOfLastDataReceived = new Stopwatch();
+    Stopwatch m_timeOfLastSync = new Stopwatch();
     UniverseStats[] m_inputUniversesStats;
 
     int m_lastreceivedUniverse = -1;
@@ -147,7 +148,7 @@ namespace LE2.Model.Artnet
     {
         XmlHelpers.setChildValue(node, "inputSubnet", InputSubnet);
         XmlHelpers.setChildValue(node, "outputSubnet", OutputSubnet);
-        XmlHelpers.setChildValue(node, "networkAdapter", CurNetworkAdapter.mac);
+        XmlHelpers.setChildValue(node, "networkAdapter", CurNetworkAdapter != null ? CurNetworkAdapter.mac : m_preferredNetworkAdapterMAC);
         XmlHelpers.setChildValue(node, "port", Port);
         if (m_manualNodes.Count > 0)
         {
@@ -244,7 +245,7 @@ namespace LE2.Model.Artnet
     {
         lock (m_lockObject)
         {
-            return m_serverNodes.ContainsValue(node);
+            return m_serverNodes.ContainsKey(keyForNode(node.ip, node.longName, node.bindIndex));
         }
     }
 
@@ -381,7 +382,7 @@ namespace LE2.Model.Artnet
         node.isConnected = false;
         lock (m_lockObject)
         {
-            int nodeIndex = m_serverNodes.IndexOfValue(node);
+            int nodeIndex = m_serverNodes.IndexOfKey(keyForNode(node.ip, node.longName, node.bindIndex));
             if (nodeIndex != -1)
             {
                 m_serverNodes.RemoveAt(nodeIndex);
@@ -686,7 +687,7 @@ namespace LE2.Model.Artnet
 
         // Bytes 8 and 9 hold the opcode, read as low byte first and high byte second, the same
         // order fillArtnetHeader writes them in.
-        ArtNetOpCode opCode = (ArtNetOpCode)(((int)data[ARTNET_TAG_BYTES.Length + 1]) << 8 +
+        ArtNetOpCode opCode = (ArtNetOpCode)((((int)data[ARTNET_TAG_BYTES.Length + 1]) << 8) +
            (int)data[ARTNET_TAG_BYTES.Length]);
 
         switch (opCode)
@@ -746,6 +747,11 @@ namespace LE2.Model.Artnet
         }
         set
         {
+            // Each ArtSync sets this again, which restarts the time that onOutputPacket checks.
+            if (value)
+            {
+                m_timeOfLastSync.Restart();
+            }
             if (m_isInputSynced == value)
             {
                 return;
@@ -792,6 +798,7 @@ namespace LE2.Model.Artnet
             }
             m_net = value;
             createNewHistories();
+            populateUniverseArtnetNodes();
         }
     }
 
@@ -833,6 +840,11 @@ namespace LE2.Model.Artnet
 
         // if we are not slaving on sync signal, we need to have the capabilitiy of buffering the last 2 packets in order not to lose frames.
         // we determine that a new input packet should be launched when we receive an already received universe (we restart from the first input universe)
+        // Without an ArtSync for 4 s, the input goes back to unsynced framing.
+        if (IsInputSynced && m_timeOfLastSync.ElapsedMilliseconds > 4000)
+        {
+            IsInputSynced = false;
+        }
         if (!IsInputSynced)
         {
             // Without sync packets, a frame ends when a universe repeats or when a lower universe
@@ -875,7 +887,8 @@ namespace LE2.Model.Artnet
 
     void onPollReply(byte[] data, IPEndPoint endPoint)
     {
-        // Shorter replies cannot hold the fields read below, up to the bind index at 0xD3.
+        // Shorter replies cannot hold the fields read below, up to the style at byte 200. Older
+        // nodes send no bind index at 0xD3, which then counts as 0.
         if (data.Length < ARTNET_HEADER_LENGTH + 183)
         {
             return;
@@ -891,7 +904,7 @@ namespace LE2.Model.Artnet
         }
 
         string ip = endPoint.Address.ToString();
-        byte bindIndex = data[ARTNET_BINDINDEX_OFFSET];
+        byte bindIndex = data.Length > ARTNET_BINDINDEX_OFFSET ? data[ARTNET_BINDINDEX_OFFSET] : (byte)0;
         // A node is identified by IP, long name and bind index, so one device with several
         // bindings shows as several nodes.
         ArtnetServerNode node = getServerNodeByIp(ip, longName, bindIndex);
@@ -1131,6 +1144,7 @@ namespace LE2.Model.Artnet
                 {
                     ArtnetNodeDetected(serverNode);
                 }
+                serverNode.isNew = false;
             }
         }
         return serverNode;
