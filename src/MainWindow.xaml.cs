@@ -217,9 +217,9 @@ namespace DMXRecorder
         {
             // Keeps first universe plus count within 512. For example, first 500 with 32 universes
             // clamps the count to 12.
-            if (firstUniverseBox.Value + nbUniversesBox.Value > 512)
+            if (firstUniverseBox.Value + nbUniversesBox.Value > LE2.Model.Artnet.ArtnetServer.MAX_UNIVERSES)
             {
-                nbUniversesBox.Value = 512 - firstUniverseBox.Value;
+                nbUniversesBox.Value = LE2.Model.Artnet.ArtnetServer.MAX_UNIVERSES - firstUniverseBox.Value;
             }
 
             m_server.NbInputUniverses = (int)nbUniversesBox.Value;
@@ -230,9 +230,9 @@ namespace DMXRecorder
 
         private void FirstUniverseBox_ValueChanged(View.NumericEntryControl control)
         {
-            if (firstUniverseBox.Value + nbUniversesBox.Value > 512)
+            if (firstUniverseBox.Value + nbUniversesBox.Value > LE2.Model.Artnet.ArtnetServer.MAX_UNIVERSES)
             {
-                nbUniversesBox.Value = 512 - firstUniverseBox.Value;
+                nbUniversesBox.Value = LE2.Model.Artnet.ArtnetServer.MAX_UNIVERSES - firstUniverseBox.Value;
             }
 
             // The preview is not rebuilt here because its height depends only on the universe

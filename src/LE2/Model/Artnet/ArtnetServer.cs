@@ -446,7 +446,7 @@ namespace LE2.Model.Artnet
         header[15] = 0;
         // This is only a placeholder. Callers are expected to write the real length into bytes 16
         // and 17.
-        ushort l = (ushort)MAX_UNIVERSES;//length, will be overridden
+        ushort l = 512;//length, will be overridden
         header[16] = (byte)(l >> 8);
         header[17] = (byte)(l & 0xff);
         return header;
@@ -889,12 +889,12 @@ namespace LE2.Model.Artnet
     {
         // Shorter replies cannot hold the fields read below, up to the style at byte 200. Older
         // nodes send no bind index at 0xD3, which then counts as 0.
-        if (data.Length < ARTNET_HEADER_LENGTH + 183)
+        if (data.Length < 201)
         {
             return;
         }
 
-        string shortName = extractStringFromPollReply(data, 26, ARTNET_HEADER_LENGTH);
+        string shortName = extractStringFromPollReply(data, 26, 18);
         string longName = extractStringFromPollReply(data, 44, 64);
         // Replies to this server's own broadcast poll come back on the same socket and are
         // skipped.
@@ -939,10 +939,10 @@ namespace LE2.Model.Artnet
         node.report = report;
 
         int nbPorts = data[ARTNET_NBPORTS_OFFSET];
-        // Only four ports are tracked, matching ARTNET_MAX_PORTS.
-        if (nbPorts > 4)
+        // Only ARTNET_MAX_PORTS ports are tracked.
+        if (nbPorts > ARTNET_MAX_PORTS)
         {
-            nbPorts = 4;
+            nbPorts = ARTNET_MAX_PORTS;
         }
 
         node.nbPorts = nbPorts;
@@ -1173,7 +1173,7 @@ namespace LE2.Model.Artnet
     void sendPoll()
     {
         // A poll is the 10-byte header plus version, TalkToMe and Priority, for 14 bytes.
-        byte[] header = new byte[ARTNET_HEADER_LENGTH - 4];
+        byte[] header = new byte[14];
         fillArtnetHeader(header, ArtNetOpCode.ARTNET_OpPoll);
         header[10] = ARTNET_PROTOCOL_VERSION_H;
         header[11] = ARTNET_PROTOCOL_VERSION_L;
@@ -1259,7 +1259,7 @@ namespace LE2.Model.Artnet
             replyHeader[ARTNET_SWIN_OFFSET] = formatSubnetUniverse(InputSubnet, 0); //swin
             replyHeader[ARTNET_SWOUT_OFFSET] = formatSubnetUniverse(InputSubnet, 1); //swout
         }
-        replyHeader[200] = 0;//style: node
+        replyHeader[200] = (byte)ArtNetServerStyle.ARTNET_NODE;
         // The MAC is written after the style byte at offset 201.
         networkAdapter.macBytes.CopyTo(replyHeader, 201);
 
@@ -1418,8 +1418,8 @@ namespace LE2.Model.Artnet
         public bool isActive;
         public int id;
         public int subnet;
-        public byte[] data = new byte[MAX_UNIVERSES];
-        public byte[] dataBackBuffer = new byte[MAX_UNIVERSES];
+        public byte[] data = new byte[512];
+        public byte[] dataBackBuffer = new byte[512];
 
         public UniverseStats(int id)
         {
