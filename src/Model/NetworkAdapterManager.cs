@@ -19,14 +19,11 @@ namespace DMXRecorder.Model
         public NetworkAdapterManager() {
             m_defaultNetworkAdapter = new NetworkAdapter();
             m_defaultNetworkAdapter.ip = "127.0.0.1";
-            byte[] v = { 127, 0, 0, 1 };
-            m_defaultNetworkAdapter.ipBytes = v;
+            m_defaultNetworkAdapter.ipBytes = new byte[] { 127, 0, 0, 1 };
             m_defaultNetworkAdapter.mac = "127.0.0.1";
-            byte[] v2 = { 127, 0, 0, 1 };
-            m_defaultNetworkAdapter.macBytes = v2;
+            m_defaultNetworkAdapter.macBytes = new byte[] { 127, 0, 0, 1 };
             m_defaultNetworkAdapter.mask = "255.255.255.255";
-            byte[] v3 = { 255, 255, 255, 255 };
-            m_defaultNetworkAdapter.maskBytes = v3;
+            m_defaultNetworkAdapter.maskBytes = new byte[] { 255, 255, 255, 255 };
             m_defaultNetworkAdapter.broadcastIp = "255.255.255.255";
             m_defaultNetworkAdapter.type = NetworkInterfaceType.Loopback;
             m_defaultNetworkAdapter.name = "Inside this computer only";
@@ -45,14 +42,11 @@ namespace DMXRecorder.Model
             m_anyNetworkAdapter = new NetworkAdapter();
             m_anyNetworkAdapter.ip = "0.0.0.0";
             m_anyNetworkAdapter.connected = true;
-            byte[] v4 = { 0, 0, 0, 0 };
-            m_anyNetworkAdapter.ipBytes = v4;
+            m_anyNetworkAdapter.ipBytes = new byte[] { 0, 0, 0, 0 };
             m_anyNetworkAdapter.mac = "0.0.0.0";
-            byte[] v5 = { 0, 0, 0, 0 };
-            m_anyNetworkAdapter.macBytes = v5;
+            m_anyNetworkAdapter.macBytes = new byte[] { 0, 0, 0, 0 };
             m_anyNetworkAdapter.mask = "255.255.255.255";
-            byte[] v6 = { 255, 255, 255, 255 };
-            m_anyNetworkAdapter.maskBytes = v6;
+            m_anyNetworkAdapter.maskBytes = new byte[] { 255, 255, 255, 255 };
             m_anyNetworkAdapter.broadcastIp = "255.255.255.255";
             m_anyNetworkAdapter.type = NetworkInterfaceType.Ethernet;
             m_anyNetworkAdapter.name = "Any network adapters";
@@ -111,7 +105,6 @@ namespace DMXRecorder.Model
         {
             List<NetworkAdapter> res = new List<NetworkAdapter>();
 
-            IPGlobalProperties computerProperties = IPGlobalProperties.GetIPGlobalProperties();
             NetworkInterface[] nics = NetworkInterface.GetAllNetworkInterfaces();
 
             if (nics == null || nics.Length < 1)
@@ -150,8 +143,7 @@ namespace DMXRecorder.Model
                         else
                         {
                             na.mask = "255.255.255.255";
-                            byte[] v7 = { 255, 255, 255, 255 };
-                            na.maskBytes = v7;
+                            na.maskBytes = new byte[] { 255, 255, 255, 255 };
                         }
 
                         na.broadcastIp = computeBroadcastIp(na.ipBytes, na.maskBytes);

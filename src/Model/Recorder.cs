@@ -68,7 +68,7 @@ namespace DMXRecorder.Model
 
                 // Period in whole ms, e.g. 44 fps gives floor(22.7) = 22 ms, so the real rate is
                 // slightly above the request.
-                int timingResolutionMs = (int)Math.Floor(1000.0 / (double)desiredFps);
+                int timingResolutionMs = (int)Math.Floor(1000.0 / desiredFps);
 
                 if (m_timer == null)
                 {

@@ -455,11 +455,7 @@ namespace LE2.Model.Artnet
     void launchThread()
     {
         m_end = false;
-        ThreadStart ts = delegate()
-        {
-            receiveThread();
-        };
-        m_receiveThread = new Thread(ts);
+        m_receiveThread = new Thread(receiveThread);
         m_receiveThread.IsBackground = true;
         m_receiveThread.Start();
         m_updateStopWatch.Start();
@@ -493,7 +489,7 @@ namespace LE2.Model.Artnet
         }
         // Swaps are scaled to frames per second. For example, 45 swaps over 1500 ms give 45 ×
         // (1000 / 1500) = 30.
-        InputFPS = Math.Round((double)m_inputSwapsCount * (1000.0 / elapsedTime));
+        InputFPS = Math.Round(m_inputSwapsCount * (1000.0 / elapsedTime));
 
 
         // If no frame has been published for more than 3 s, the buffers are cleared so stale DMX
@@ -687,8 +683,8 @@ namespace LE2.Model.Artnet
 
         // Bytes 8 and 9 hold the opcode, read as low byte first and high byte second, the same
         // order fillArtnetHeader writes them in.
-        ArtNetOpCode opCode = (ArtNetOpCode)((((int)data[ARTNET_TAG_BYTES.Length + 1]) << 8) +
-           (int)data[ARTNET_TAG_BYTES.Length]);
+        ArtNetOpCode opCode = (ArtNetOpCode)((data[ARTNET_TAG_BYTES.Length + 1] << 8) +
+           data[ARTNET_TAG_BYTES.Length]);
 
         switch (opCode)
         {
@@ -811,11 +807,11 @@ namespace LE2.Model.Artnet
             return;
         }
 
-        int universe = ((int)data[14]) & 0xF;
-        int subnet = (((int)data[14]) & 0xF0) >> 4;
+        int universe = data[14] & 0xF;
+        int subnet = (data[14] & 0xF0) >> 4;
         // Byte 14 carries the subnet in its high nibble and the universe in its low nibble, and
         // byte 15 is the net. For example, data[14]=0x23 and data[15]=1 give 256 + 32 + 3 = 291.
-        int linearUniverse = (((int)data[15]) << 8) + (subnet << 4) + universe;
+        int linearUniverse = (data[15] << 8) + (subnet << 4) + universe;
 
         // Ignore the input universes that are not required.
         if (linearUniverse < FirstInputUniverse || linearUniverse >= (FirstInputUniverse + NbInputUniverses) ||
@@ -826,7 +822,7 @@ namespace LE2.Model.Artnet
 
         // The length is big-endian in bytes 16 and 17. A zero length is taken to mean the rest of
         // the packet after the 18-byte header.
-        int dataLength = (((int)data[16]) << 8) + ((int)data[17]);
+        int dataLength = (data[16] << 8) + data[17];
         if (dataLength == 0)
         {
             dataLength = data.Length - ARTNET_HEADER_LENGTH;
@@ -1167,7 +1163,7 @@ namespace LE2.Model.Artnet
             }
         }
         // The text stops at the first NUL within the field and is decoded as ASCII.
-        return System.Text.Encoding.ASCII.GetString(data, offset, end - offset).Replace("\0", "");
+        return Encoding.ASCII.GetString(data, offset, end - offset).Replace("\0", "");
     }
 
     void sendPoll()
