@@ -64,7 +64,7 @@ namespace DMXRecorder.Model
         {
             lock (m_adaptersLock)
             {
-                collectNetworkInferfaceInformation();
+                collectNetworkInterfaceInformation();
 
                 // add loopback
                 m_adapters.Insert(0, m_defaultNetworkAdapter);
@@ -101,7 +101,7 @@ namespace DMXRecorder.Model
         /// <summary>
         /// Builds a fresh list and swaps it in at the end, so readers never see a half-filled list.
         /// </summary>
-        private void collectNetworkInferfaceInformation()
+        private void collectNetworkInterfaceInformation()
         {
             List<NetworkAdapter> res = new List<NetworkAdapter>();
 

@@ -107,8 +107,8 @@ namespace DMXRecorder.Model
                 }
                 int n = 0;
                 // Last universe index is capped at 511, so rows past that are left unfilled.
-                int nbUniv = Math.Min(ArtnetServer.MAX_UNIVERSES, m_server.FirstInputUniverse + bitmap.Height) - 1;
-                for(int i = m_server.FirstInputUniverse; i <= nbUniv; i++) {
+                int lastUniverse = Math.Min(ArtnetServer.MAX_UNIVERSES, m_server.FirstInputUniverse + bitmap.Height) - 1;
+                for(int i = m_server.FirstInputUniverse; i <= lastUniverse; i++) {
                     Buffer.BlockCopy(m_server.getUniverseStats(i).data, 0, bitmap.Data, 512 * n, 512);
                     n++;
                 }

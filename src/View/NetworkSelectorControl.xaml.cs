@@ -117,10 +117,10 @@ namespace DMXRecorder.View
                     return;
 
                 var adaptersMatching = m_curAdapter != null && m_curAdapter.mac == value.mac;
-                var ipsMatching = adaptersMatching && (m_curAdapter.ip != value.ip || m_curAdapter.broadcastIp != value.broadcastIp);
+                var ipsChanged = adaptersMatching && (m_curAdapter.ip != value.ip || m_curAdapter.broadcastIp != value.broadcastIp);
                 var connectionChanged = m_curAdapter == null || m_curAdapter.connected != value.connected;
 
-                if(adaptersMatching && !ipsMatching && !connectionChanged)
+                if(adaptersMatching && !ipsChanged && !connectionChanged)
                 {
                     updateSelectedItem(value);
                     return;
@@ -132,7 +132,7 @@ namespace DMXRecorder.View
                 if(m_curAdapter.mac == m_preferredMAC && m_curAdapter.connected)
                     m_preferredIP = m_curAdapter.ip;
                 updateSelectedItem(value);
-                var refreshDelay = ipsMatching && !connectionChanged ? 5000 : 200;
+                var refreshDelay = ipsChanged && !connectionChanged ? 5000 : 200;
                 adapterRefreshing.IsActive = true;
                 m_deferredAdapterChangedAction.Defer(TimeSpan.FromMilliseconds(refreshDelay));
             }

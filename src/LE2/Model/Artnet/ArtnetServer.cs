@@ -645,7 +645,7 @@ namespace LE2.Model.Artnet
             Status.Error = new SubsystemStatus.Event(SubsystemStatus.EventClass.Critical, "No network adapter found.", "Please setup at least one network adapter in order to be able to use ArtNet.");
             return;
         }
-        NetworkAdapter defaultAdapder = adapters[0];
+        NetworkAdapter defaultAdapter = adapters[0];
 
         // A MAC equal to the preferred one wins and ends the search. Otherwise an adapter on the
         // 2.x network is favoured, and after that any non-loopback adapter over a loopback one.
@@ -653,25 +653,25 @@ namespace LE2.Model.Artnet
         {
             if (networkAdapter.mac == m_preferredNetworkAdapterMAC)
             {
-                defaultAdapder = networkAdapter;
+                defaultAdapter = networkAdapter;
                 break;
             }
 
             if (networkAdapter.ipBytes[0] == 2)
             {
-                defaultAdapder = networkAdapter;
+                defaultAdapter = networkAdapter;
                 continue;
             }
 
-            if (defaultAdapder.type == System.Net.NetworkInformation.NetworkInterfaceType.Loopback &&
+            if (defaultAdapter.type == System.Net.NetworkInformation.NetworkInterfaceType.Loopback &&
                 networkAdapter.type != System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
             {
-                defaultAdapder = networkAdapter;
+                defaultAdapter = networkAdapter;
                 continue;
             }
         }
 
-        CurNetworkAdapter = defaultAdapder;
+        CurNetworkAdapter = defaultAdapter;
     }
 
     void onDataReceived(byte[] data, IPEndPoint endPoint)
@@ -921,7 +921,7 @@ namespace LE2.Model.Artnet
         node.port = ArtnetPort;
 
         node.isConnected = true;
-        node.lastPoolReply = DateTime.Now;
+        node.lastPollReply = DateTime.Now;
         string report = extractStringFromPollReply(data, 108, 64);
         if (shortName != node.shortName ||
             longName != node.longName ||
@@ -1283,7 +1283,7 @@ namespace LE2.Model.Artnet
         public int nbPorts;
         public bool isNew = true;
         public bool isConnected = true;
-        public DateTime lastPoolReply = DateTime.Now;
+        public DateTime lastPollReply = DateTime.Now;
         public string shortName = UNKNOWNNAME;
         public string longName = UNKNOWNNAME;
         public string ip = "";
